@@ -10,7 +10,7 @@ namespace SlingshotSpecialAmmo.Tests;
 internal sealed class StandInGame
 {
     private static readonly string Here = AppContext.BaseDirectory;
-    private readonly string _folder = Directory.CreateTempSubdirectory("slingshot").FullName;
+    private readonly string _folder = Directory.CreateDirectory(Path.Combine(Here, "games", Guid.NewGuid().ToString("N"))).FullName;
 
     internal StandInGame(string settings = null)
     {
