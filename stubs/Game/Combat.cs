@@ -187,12 +187,13 @@ namespace Endnight.Rendering
         public GameObject _prefab;
         public Il2CppSystem.Collections.Generic.List<UnityAction<Transform>> _onLoaded = new();
         private bool _loading;
-        public bool IsObjectLoaded { get; private set; }
+        private Transform _model;
+        public bool IsObjectLoaded => _model != null;
 
         public void AddOnRenderableLoadedListener(UnityAction<Transform> callback, bool invokeIfLoaded)
         {
             _onLoaded.Add(callback);
-            if (invokeIfLoaded && IsObjectLoaded) callback.Invoke(transform.GetChild(0));
+            if (invokeIfLoaded && IsObjectLoaded) callback.Invoke(_model);
         }
 
         private void OnEnable() => _loading = !IsObjectLoaded;
@@ -201,10 +202,9 @@ namespace Endnight.Rendering
         {
             if (!_loading) return;
             _loading = false;
-            var model = Object.Instantiate(_prefab, transform);
-            model.name = _prefab.name;
-            IsObjectLoaded = true;
-            foreach (var listener in _onLoaded) listener.Invoke(model.transform);
+            _model = Object.Instantiate(_prefab, transform).transform;
+            _model.name = _prefab.name;
+            foreach (var listener in _onLoaded) listener.Invoke(_model);
         }
     }
 }

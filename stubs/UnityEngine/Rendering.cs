@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's rendering parts the plug-in touches: renderers, materials, property blocks,
 // textures, particle systems, lights and colliders. Nothing is drawn; the values are kept so they can be read.
 using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes;
 
 namespace UnityEngine
 {
@@ -26,7 +27,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => _values.SetTexture(Shader.PropertyToID(name), value);
     }
 
-    public class MaterialPropertyBlock
+    public class MaterialPropertyBlock : Il2CppObjectBase
     {
         private readonly Dictionary<int, object> _values = new();
         public bool isEmpty => _values.Count == 0;
@@ -97,7 +98,7 @@ namespace UnityEngine
         public MainModule main => new(this);
 
         /// <summary>A view on the system: what is set on it is set on the system.</summary>
-        public class MainModule
+        public class MainModule : Il2CppObjectBase
         {
             private readonly ParticleSystem _system;
             internal MainModule(ParticleSystem system) => _system = system;
@@ -115,7 +116,7 @@ namespace UnityEngine
 
     public class Collider : Component { }
 
-    public class RaycastHit
+    public class RaycastHit : Il2CppObjectBase
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }

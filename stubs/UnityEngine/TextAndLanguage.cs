@@ -1,5 +1,6 @@
 // Stand-in for TMPro's UI text and the Localization package's settings and string tables.
 using System.Collections.Generic;
+using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace TMPro
@@ -12,7 +13,7 @@ namespace TMPro
 
 namespace UnityEngine.Localization
 {
-    public class LocaleIdentifier
+    public class LocaleIdentifier : Il2CppObjectBase
     {
         public LocaleIdentifier(string code) => Code = code;
         public string Code { get; }
@@ -27,7 +28,7 @@ namespace UnityEngine.Localization
 
 namespace UnityEngine.Localization.Tables
 {
-    public class StringTableEntry
+    public class StringTableEntry : Il2CppObjectBase
     {
         public string Value { get; set; }
     }
@@ -49,7 +50,7 @@ namespace UnityEngine.Localization.Settings
 {
     using UnityEngine.Localization.Tables;
 
-    public class LocalizedStringDatabase
+    public class LocalizedStringDatabase : Il2CppObjectBase
     {
         private readonly Dictionary<string, StringTable> _tables = new();
         /// <summary>The loaded table of that name, else null.</summary>
