@@ -24,9 +24,8 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) => (Description, Tags) = (description, tags);
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) => Description = description;
         public string Description { get; }
-        public object[] Tags { get; }
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -91,11 +90,10 @@ namespace BepInEx.Configuration
         // Values in the file with no entry bound to them (yet).
         private readonly Dictionary<ConfigDefinition, string> _orphans = new();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
-            if (File.Exists(configPath)) Reload();
-            if (saveOnInit) Save();
+            if (File.Exists(configPath)) Read();
         }
 
         public string ConfigFilePath { get; }
@@ -114,18 +112,15 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
             _entries[definition] = entry;
-            if (_orphans.Remove(definition, out var text))
-            {
-                try { entry.BoxedValue = Deserialize(text, typeof(T)); }
-                catch (Exception e) when (e is FormatException or OverflowException) { Log.LogWarning($"[{section}] {key} = {text} does not read, the default stays"); }
-            }
+            if (_orphans.Remove(definition, out var text)) entry.SetSerializedValue(text);
             if (SaveOnConfigSet) Save();
             return entry;
         }
 
         public bool Remove(ConfigDefinition key) => _entries.Remove(key) | _orphans.Remove(key);
 
-        public void Reload()
+        /// <summary>Keeps the file's values until their entries are bound.</summary>
+        private void Read()
         {
             string section = "";
             foreach (var raw in File.ReadAllLines(ConfigFilePath))
@@ -134,10 +129,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line[1..^1];
                 else if (!line.StartsWith("#") && line.IndexOf('=') is var at and > 0)
                 {
-                    var definition = new ConfigDefinition(section, line[..at].Trim());
-                    var text = line[(at + 1)..].Trim();
-                    if (_entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(text);
-                    else _orphans[definition] = text;
+                    _orphans[new ConfigDefinition(section, line[..at].Trim())] = line[(at + 1)..].Trim();
                 }
             }
         }

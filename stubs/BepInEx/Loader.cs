@@ -61,7 +61,7 @@ namespace BepInEx.Unity.IL2CPP
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Log = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         public ManualLogSource Log { get; }

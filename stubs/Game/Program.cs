@@ -18,6 +18,7 @@ internal static class Program
 {
     private const string Help = "world, title, wait <seconds>, give <id> <count>, open, close, equip <id>, ammo <id>, shoot <ground|enemy|wall>, " +
         "enemy <x> <y> <z>, hover <id>, mat <id> <count>, craft, set <section> <key> <value>, lang <code>, look <name>, objects, quit";
+    private static readonly string[] InWorld = { "give", "open", "close", "equip", "ammo", "shoot", "enemy", "hover", "mat", "craft" };
     private static World _world;
 
     private static void Main(string[] args)
@@ -57,6 +58,7 @@ internal static class Program
                 return "Title screen";
             case "wait":
                 if (!Float(Arg(1), out var seconds) || seconds < 0) return "Usage: wait <seconds>";
+                // The frame that follows every command is the last of these.
                 for (var i = 1; i < Math.Round(seconds / EngineLoop.FrameSeconds); i++) EngineLoop.Step();
                 return $"Waited {seconds} s";
             case "set": return Set(Arg(1), Arg(2), string.Join(' ', words.Skip(3)));
@@ -70,7 +72,7 @@ internal static class Program
                     .Where(g => g.scene.IsValid() && g.transform.parent == null && g.hideFlags != HideFlags.HideAndDontSave)
                     .Select(g => $"{g.name}{(g.activeSelf ? "" : " (inactive)")} at {g.transform.position}"));
         }
-        if (!Help.Contains(words[0] + " ") && !Help.Contains(words[0] + ",")) return $"Unknown command '{words[0]}'. Commands: {Help}";
+        if (!InWorld.Contains(words[0])) return $"Unknown command '{words[0]}'. Commands: {Help}";
         if (_world == null) return "No world loaded: type 'world' first";
         var inventory = _world.Inventory;
         ItemData Item(int i) => Int(Arg(i), out var id) ? ItemDatabaseManager.ItemById(id) : null;

@@ -38,8 +38,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         private readonly T[] _items;
         public Il2CppArrayBase(T[] items) => _items = items;
-        public int Length => _items.Length;
-        public T this[int index] => _items[index];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
         public static implicit operator T[](Il2CppArrayBase<T> array) => array?._items;

@@ -27,7 +27,6 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => (int)Pointer;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         private static bool Alive(Object o) => o is not null && !o._destroyed;
         public static implicit operator bool(Object o) => Alive(o);
@@ -165,7 +164,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform._parent == null || transform._parent.gameObject.activeInHierarchy);
@@ -243,7 +241,6 @@ namespace UnityEngine
         public override string name { get => _gameObject.name; set => _gameObject.name = value; }
         public T GetComponent<T>() where T : class => _gameObject.GetComponent<T>();
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : class => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) where T : class => _gameObject.GetComponentInParent<T>(includeInactive);
 
         internal override void Dispose()

@@ -31,7 +31,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> _values = new();
         public bool isEmpty => _values.Count == 0;
-        public void Clear() => _values.Clear();
         public void SetColor(int id, Color value) => _values[id] = value;
         public void SetTexture(int id, Texture value) => _values[id] = value;
         public Color GetColor(int id) => _values.TryGetValue(id, out var v) && v is Color c ? c : default;
@@ -93,8 +92,8 @@ namespace UnityEngine
     {
         private bool _loop;
         private ParticleSystemScalingMode _scalingMode = ParticleSystemScalingMode.Local;
-        public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
+        /// <summary>Nothing is drawn: playing changes nothing the plug-in reads.</summary>
+        public void Play() { }
         public MainModule main => new(this);
 
         /// <summary>A view on the system: what is set on it is set on the system.</summary>
