@@ -111,8 +111,9 @@ internal static class Effects {
 	// The range of the game's flare light, read once.
 	private static float _gameLightRange = -1f;
 
-	// Flare model loaders that already have our listener.
-	private static readonly HashSet<nint> Listening = new();
+	// Flare model loaders that already have our listener, by instance id: unlike a pointer, it is
+	// not handed again to a loader made after one is destroyed.
+	private static readonly HashSet<int> Listening = new();
 
 	// Fuses under way: the sticky pebble, the place it landed, the moment in Time.time it goes off.
 	private static readonly List<(GameObject Bomb, Vector3 Position, float At)> Fuses = new();
@@ -201,7 +202,7 @@ internal static class Effects {
 		// A model already loaded is stripped now; a later load is handled by the listener.
 		if (loader.IsObjectLoaded) StripFlare(impact.gameObject);
 		// One listener per loader. The listener captures this impact's root.
-		if (Listening.Add(loader.Pointer)) {
+		if (Listening.Add(loader.GetInstanceID())) {
 			var root = impact.gameObject;
 			loader.AddOnRenderableLoadedListener((UnityEngine.Events.UnityAction<Transform>)new System.Action<Transform>(_ => StripFlare(root)), false);
 		}
