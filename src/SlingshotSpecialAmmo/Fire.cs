@@ -55,9 +55,9 @@ internal static class Fire
         }
 
         _tried = true;
-        GameObject _ammo = Bolt.PrefabDatabase.Find(BoltPrefabs.MolotovAmmoPrimed);
-        Transform _source = _ammo != null ? _ammo.transform.Find(ExplosionChild) : null;
-        if (_source == null)
+        GameObject ammo = Bolt.PrefabDatabase.Find(BoltPrefabs.MolotovAmmoPrimed);
+        Transform source = ammo != null ? ammo.transform.Find(ExplosionChild) : null;
+        if (source == null)
         {
             Plugin.Logger.LogError("Fire pebbles: the game's molotov fire was not found, no flames.");
             return false;
@@ -71,42 +71,42 @@ internal static class Fire
         _holder.hideFlags = HideFlags.HideAndDontSave;
 
         // The big burst, stripped of its sounds.
-        _burst = UnityEngine.Object.Instantiate(_source.gameObject, _holder.transform);
-        int _removed = 0;
+        _burst = UnityEngine.Object.Instantiate(source.gameObject, _holder.transform);
+        int removed = 0;
         // DestroyImmediate, not Destroy: the flame parts are copied from this burst in the same
         // frame and would otherwise keep its emitters.
-        foreach (FMOD_StudioEventEmitter _e in _burst.GetComponentsInChildren<FMOD_StudioEventEmitter>(true))
+        foreach (FMOD_StudioEventEmitter emitter in _burst.GetComponentsInChildren<FMOD_StudioEventEmitter>(true))
         {
-            UnityEngine.Object.DestroyImmediate(_e);
-            _removed++;
+            UnityEngine.Object.DestroyImmediate(emitter);
+            removed++;
         }
 
         // The flames, under their own root in the holder.
         _flames = new GameObject("SlingshotSpecialAmmo.Flames");
         _flames.transform.SetParent(_holder.transform, false);
-        int _copied = 0;
-        foreach (Transform _child in _burst.GetComponentsInChildren<Transform>(true))
+        int copied = 0;
+        foreach (Transform child in _burst.GetComponentsInChildren<Transform>(true))
         {
             // Only the named parts are kept; if none match, the flames root stays empty and Ready
             // still returns true.
-            if (Array.IndexOf(FlameParts, _child.name) < 0)
+            if (Array.IndexOf(FlameParts, child.name) < 0)
             {
                 continue;
             }
 
-            GameObject _part = UnityEngine.Object.Instantiate(_child.gameObject, _flames.transform);
+            GameObject part = UnityEngine.Object.Instantiate(child.gameObject, _flames.transform);
             // Each part sits at the root, so the flames appear exactly at the impact point.
-            _part.transform.localPosition = Vector3.zero;
-            foreach (ParticleSystem _ParticleSystem in _part.GetComponentsInChildren<ParticleSystem>(true))
+            part.transform.localPosition = Vector3.zero;
+            foreach (ParticleSystem particles in part.GetComponentsInChildren<ParticleSystem>(true))
             {
                 // Looping keeps them burning until Land destroys the copy after FlameSeconds.
-                _ParticleSystem.main.loop = true;
+                particles.main.loop = true;
             }
 
-            _copied++;
+            copied++;
         }
 
-        ModLog.Trace($"Fire templates ready: burst from {_ammo.name}/{ExplosionChild} ({_removed} sound emitter(s) removed), flames from {_copied} part(s)");
+        ModLog.Trace($"Fire templates ready: burst from {ammo.name}/{ExplosionChild} ({removed} sound emitter(s) removed), flames from {copied} part(s)");
         return true;
     }
 
@@ -129,24 +129,24 @@ internal static class Fire
         // returns null until LookForArrow is set true again.
         LookForArrow = false;
         // Includes inactive objects; the first arrow with an effect wins.
-        foreach (FireArrowController _a in Resources.FindObjectsOfTypeAll<FireArrowController>())
+        foreach (FireArrowController controller in Resources.FindObjectsOfTypeAll<FireArrowController>())
         {
-            if (_a == null || _a._fxObject == null)
+            if (controller == null || controller._fxObject == null)
             {
                 continue;
             }
 
             // A copy under the hidden holder, so that its sounds can be removed without touching the
             // game's original.
-            _arrowFx = UnityEngine.Object.Instantiate(_a._fxObject, _holder.transform);
-            int _removed = 0;
-            foreach (FMOD_StudioEventEmitter _e in _arrowFx.GetComponentsInChildren<FMOD_StudioEventEmitter>(true))
+            _arrowFx = UnityEngine.Object.Instantiate(controller._fxObject, _holder.transform);
+            int removed = 0;
+            foreach (FMOD_StudioEventEmitter emitter in _arrowFx.GetComponentsInChildren<FMOD_StudioEventEmitter>(true))
             {
-                UnityEngine.Object.DestroyImmediate(_e);
-                _removed++;
+                UnityEngine.Object.DestroyImmediate(emitter);
+                removed++;
             }
 
-            ModLog.Trace($"Fire arrow impact effect ready: {_a._fxObject.name} from {_a.name} ({_removed} sound emitter(s) removed)");
+            ModLog.Trace($"Fire arrow impact effect ready: {controller._fxObject.name} from {controller.name} ({removed} sound emitter(s) removed)");
             return _arrowFx;
         }
 
@@ -165,84 +165,84 @@ internal static class Fire
         }
 
         // How long the flames last.
-        float _seconds = Plugin.FlameSeconds.Value;
+        float seconds = Plugin.FlameSeconds.Value;
         // Anything with a VailActor above the hit transform counts as an enemy.
-        bool _enemyHit = hit != null && hit.GetComponentInParent<VailActor>() != null;
+        bool enemyHit = hit != null && hit.GetComponentInParent<VailActor>() != null;
 
         // The flames, where the thing it hit was not an enemy.
-        string _burning = "none (an enemy was hit: it burns with the game's burning status)";
-        if (!_enemyHit)
+        string burning = "none (an enemy was hit: it burns with the game's burning status)";
+        if (!enemyHit)
         {
-            GameObject _fire = UnityEngine.Object.Instantiate(_flames, point, Quaternion.identity);
-            _fire.SetActive(true);
-            foreach (ParticleSystem _PartialSystem in _fire.GetComponentsInChildren<ParticleSystem>(true))
+            GameObject fire = UnityEngine.Object.Instantiate(_flames, point, Quaternion.identity);
+            fire.SetActive(true);
+            foreach (ParticleSystem particles in fire.GetComponentsInChildren<ParticleSystem>(true))
             {
-                _PartialSystem.Play(); // they loop until the copy is destroyed
+                particles.Play(); // they loop until the copy is destroyed
             }
 
             // With FlameSeconds 10, the flames go at 10 s, the arrow effect and the burst at 15 s.
-            UnityEngine.Object.Destroy(_fire, _seconds);
-            _burning = $"for {_seconds} s";
+            UnityEngine.Object.Destroy(fire, seconds);
+            burning = $"for {seconds} s";
         }
 
         // The game's fire arrow impact effect.
-        GameObject _arrow = ArrowFx();
-        string _arrows = "none (no fire arrow loaded by the game yet)";
-        if (_arrow != null)
+        GameObject arrow = ArrowFx();
+        string arrows = "none (no fire arrow loaded by the game yet)";
+        if (arrow != null)
         {
-            GameObject _fx = UnityEngine.Object.Instantiate(_arrow, point, Quaternion.identity);
-            _fx.SetActive(true);
-            UnityEngine.Object.Destroy(_fx, _seconds + FireArrowFxSeconds);
-            _arrows = _arrow.name;
+            GameObject fx = UnityEngine.Object.Instantiate(arrow, point, Quaternion.identity);
+            fx.SetActive(true);
+            UnityEngine.Object.Destroy(fx, seconds + FireArrowFxSeconds);
+            arrows = arrow.name;
         }
 
         // The big burst, with no sound of its own and its explosion effects muted, only for the player's own shot.
-        string _burstNote = "none (another player's shot)";
+        string burstNote = "none (another player's shot)";
         if (mine)
         {
-            GameObject _puff = UnityEngine.Object.Instantiate(_burst, point, Quaternion.identity);
+            GameObject puff = UnityEngine.Object.Instantiate(_burst, point, Quaternion.identity);
             // Owner flag and muted effects are set while the copy is still inactive, so Explode's
             // OnEnable already sees them.
-            foreach (Explode _explode in _puff.GetComponentsInChildren<Explode>(true))
+            foreach (Explode explode in puff.GetComponentsInChildren<Explode>(true))
             {
-                _explode.SetIsOwner(true);
-                _explode._landExplosionFx = Effects.Muted(_explode._landExplosionFx);
-                _explode._waterExplosionFx = Effects.Muted(_explode._waterExplosionFx);
+                explode.SetIsOwner(true);
+                explode._landExplosionFx = Effects.Muted(explode._landExplosionFx);
+                explode._waterExplosionFx = Effects.Muted(explode._waterExplosionFx);
             }
 
-            _puff.SetActive(true);
-            UnityEngine.Object.Destroy(_puff, _seconds + BurstExtraSeconds);
-            _burstNote = "molotov fire burst without its sound";
+            puff.SetActive(true);
+            UnityEngine.Object.Destroy(puff, seconds + BurstExtraSeconds);
+            burstNote = "molotov fire burst without its sound";
         }
 
         // The fire sound, played once at the point.
-        string _sound = Plugin.FireSound.Value;
-        string _played = "none";
+        string sound = Plugin.FireSound.Value;
+        string played = "none";
         // Empty or whitespace setting means no sound.
-        if (!string.IsNullOrWhiteSpace(_sound)) // it can be left without a sound
+        if (!string.IsNullOrWhiteSpace(sound)) // it can be left without a sound
         {
             try
             {
                 // Without the sound system the shot still lands, only silently.
-                if (FMOD_StudioSystem.TryGetInstance(out FMOD_StudioSystem _studio, false))
+                if (FMOD_StudioSystem.TryGetInstance(out FMOD_StudioSystem studio, false))
                 {
-                    _studio.PlayOneShot(_sound, point);
-                    _played = _sound;
+                    studio.PlayOneShot(sound, point);
+                    played = sound;
                 }
                 else
                 {
-                    _played = "none (the game's sound system is not ready)";
+                    played = "none (the game's sound system is not ready)";
                 }
             }
             catch (Exception e)
             {
-                _played = $"failed ({e.Message})";
+                played = $"failed ({e.Message})";
                 // The log key includes the sound name; the fire itself is already placed.
-                ModLog.Once($"fire sound {_sound}", $"[Fire] Sound '{_sound}' could not be played: {e.Message}", LogLevel.Warning);
+                ModLog.Once($"fire sound {sound}", $"[Fire] Sound '{sound}' could not be played: {e.Message}", LogLevel.Warning);
             }
         }
 
-        ModLog.Trace($"Fire pebble impact at {point} on {(hit != null ? hit.name : "nothing")}{(_enemyHit ? " (enemy)" : "")}: flames {_burning}, fire arrow effect {_arrows}, burst {_burstNote}, sound {_played}");
+        ModLog.Trace($"Fire pebble impact at {point} on {(hit != null ? hit.name : "nothing")}{(enemyHit ? " (enemy)" : "")}: flames {burning}, fire arrow effect {arrows}, burst {burstNote}, sound {played}");
     }
 
     // The parts of the burst that are kept as flames.

@@ -35,8 +35,8 @@ internal static class ImpactHook
             return;
         }
 
-        Transform _parent = __instance.transform.parent;
-        ModLog.Trace($"Sticky pebble stuck by the game: parent {(_parent != null ? _parent.name : "none")}, at {__instance.transform.position}");
+        Transform parent = __instance.transform.parent;
+        ModLog.Trace($"Sticky pebble stuck by the game: parent {(parent != null ? parent.name : "none")}, at {__instance.transform.position}");
     }
 }
 }
