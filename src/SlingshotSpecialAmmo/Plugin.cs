@@ -98,31 +98,31 @@ namespace SlingshotSpecialAmmo
                     Color = Config.Bind(section, "Color", Logic.Kinds.DefaultColor(kind), "Colour of these pebbles everywhere: in hand, in the slingshot, in flight, in the backpack and on the crafting mat, as #RRGGBB; it tints the game's own rock. Applies within TintSeconds."),
                 };
             }
-            BackpackSpot = Config.Bind("Backpack", "Spot", "0.77, 0, 0.88",
+            BackpackSpot = Config.Bind("Backpack", "Spot", Logic.Kinds.DefaultBackpackSpot,
                 "Where the special pebble lies in the backpack (one pebble in the colours of every kind; hover it to see how many of each you have), as 'x, y, z' in metres in the backpack's own space; y lifts it. Default: the small gap right of the small rocks (applies on next game load).");
-            ExplosionDamage = Config.Bind("Explosive", "Damage", (float)0, "Explosion damage. 0 = the game's grenade damage times DamageScale. Never above the grenade's own damage. Advised: 0 to 10000.");
-            ExplosionDamageScale = Config.Bind("Explosive", "DamageScale", (float)0.66, "When Damage is 0: share of the game's grenade damage. Default 0.66: two thirds. Never above the grenade's own damage. Advised: 0.05 to 1.");
-            ExplosionRadius = Config.Bind("Explosive", "BlastRadius", (float)1.66, "Explosion radius in metres. Default 1.66: a small charge. 0 = the game's full grenade radius, never more. Advised: 0.3 to the grenade's radius.");
-            ExplosionEffectScale = Config.Bind("Explosive", "EffectScale", (float)0.35, "Size of the explosion's flash, fire and smoke compared to a grenade's (yours; other players see the game's own). Default 0.35. 1 = a grenade's. Advised: 0.1 to 1.");
-            ExplosionVolume = Config.Bind("Explosive", "SoundVolume", (float)0.35, "Loudness of the explosion compared to a grenade's (your game). Default 0.35. 1 = a grenade's, 0 = silent. Advised: 0 to 1.");
+            ExplosionDamage = Config.Bind("Explosive", "Damage", 0f, "Explosion damage. 0 = the game's grenade damage times DamageScale. Never above the grenade's own damage. Advised: 0 to 10000.");
+            ExplosionDamageScale = Config.Bind("Explosive", "DamageScale", 0.66f, "When Damage is 0: share of the game's grenade damage. Default 0.66: two thirds. Never above the grenade's own damage. Advised: 0.05 to 1.");
+            ExplosionRadius = Config.Bind("Explosive", "BlastRadius", 1.66f, "Explosion radius in metres. Default 1.66: a small charge. 0 = the game's full grenade radius, never more. Advised: 0.3 to the grenade's radius.");
+            ExplosionEffectScale = Config.Bind("Explosive", "EffectScale", 0.35f, "Size of the explosion's flash, fire and smoke compared to a grenade's (yours; other players see the game's own). Default 0.35. 1 = a grenade's. Advised: 0.1 to 1.");
+            ExplosionVolume = Config.Bind("Explosive", "SoundVolume", 0.35f, "Loudness of the explosion compared to a grenade's (your game). Default 0.35. 1 = a grenade's, 0 = silent. Advised: 0 to 1.");
             ExplosionShake = Config.Bind("Explosive", "CameraShake", false, "True = the camera shakes like for a grenade. Default false: a small charge.");
             FuseSeconds = Config.Bind("Explosive", "FuseSeconds", 0, "Seconds between the impact and the explosion. 0 = explodes on impact. Advised: 0 to 10.");
-            ElectricDamageScale = Config.Bind("Electric", "DamageScale", (float)0.2, "Share of a small rock's damage dealt by an electric pebble; the stun stays whole. Default 0.2: weak. Never above a stun gun shot's damage (applies on next game start). Advised: 0 to 1.");
-            FlameSeconds = Config.Bind("Fire", "FlameSeconds", (float)10, "How long the flames burn where a fire pebble lands (on the ground, a structure or an enemy), in seconds. Advised: 2 to 60.");
+            ElectricDamageScale = Config.Bind("Electric", "DamageScale", 0.2f, "Share of a small rock's damage dealt by an electric pebble; the stun stays whole. Default 0.2: weak. Never above a stun gun shot's damage (applies on next game start). Advised: 0 to 1.");
+            FlameSeconds = Config.Bind("Fire", "FlameSeconds", 10f, "How long the flames burn where a fire pebble lands (on the ground, a structure or an enemy), in seconds. Advised: 2 to 60.");
             FireSound = Config.Bind("Fire", "Sound", "event:/SotF Events/player sounds/Weapons/ArrowsUpgraded/ArrowFire_ImpactFlume",
                 "Sound of a fire pebble's impact: a sound event of the game (default: a fire arrow hitting). Empty = no sound.");
 
             StickyFuseSeconds = Config.Bind("Sticky", "FuseSeconds", 3, "Seconds between the moment a sticky bomb pebble sticks and its explosion. Default 3: the game's time bomb delay. Advised: 1 to 30.");
             LightColor = Config.Bind("Light", "LightColor", "", "Colour of the light a glowing pebble gives, as #RRGGBB. Empty = the game's lit flare colour (red).");
-            LightRange = Config.Bind("Light", "LightRange", (float)0, "How far a glowing pebble's light reaches, in metres. 0 = the game's lit flare (18 m), never more. Advised: 3 to 18.");
-            LightSeconds = Config.Bind("Light", "LightSeconds", (float)0, "How long a glowing pebble shines where it lands, in seconds. 0 = as long as the game's lit flare (120 s), never longer. Advised: 10 to 120.");
-            StickyRadius = Config.Bind("Sticky", "BlastRadius", (float)2.5, "Explosion radius in metres. 0 = the game's full time bomb radius, never more. Advised: 0.5 to the time bomb's radius.");
-            StickyDamageScale = Config.Bind("Sticky", "DamageScale", (float)1, "Share of the game's time bomb damage. Default 1: the time bomb's own, never more. Advised: 0.05 to 1.");
+            LightRange = Config.Bind("Light", "LightRange", 0f, "How far a glowing pebble's light reaches, in metres. 0 = the game's lit flare (18 m), never more. Advised: 3 to 18.");
+            LightSeconds = Config.Bind("Light", "LightSeconds", 0f, "How long a glowing pebble shines where it lands, in seconds. 0 = as long as the game's lit flare (120 s), never longer. Advised: 10 to 120.");
+            StickyRadius = Config.Bind("Sticky", "BlastRadius", 2.5f, "Explosion radius in metres. 0 = the game's full time bomb radius, never more. Advised: 0.5 to the time bomb's radius.");
+            StickyDamageScale = Config.Bind("Sticky", "DamageScale", 1f, "Share of the game's time bomb damage. Default 1: the time bomb's own, never more. Advised: 0.05 to 1.");
             LightMatSpot = Config.Bind("Light", "MatSpot", Logic.Kinds.DefaultMatSpot(Kind.Light), "Where the flare lies when you put it on the crafting mat, as 'x, y, z' in metres in the mat's own space. Default: the C4's spot, lying on the mat (applies on next game start).");
             LightMatTurn = Config.Bind("Light", "MatTurn", Logic.Kinds.DefaultMatTurn(Kind.Light), "How the flare is turned on the crafting mat, as 'x, y, z' angles in degrees. Default: lying flat, as in the backpack (applies on next game start).");
             StickyMatSpot = Config.Bind("Sticky", "MatSpot", Logic.Kinds.DefaultMatSpot(Kind.Sticky), "Where the time bomb lies when you put it on the crafting mat, as 'x, y, z' in metres in the mat's own space. Default: the C4's spot, on the mat (applies on next game start).");
             StickyMatTurn = Config.Bind("Sticky", "MatTurn", Logic.Kinds.DefaultMatTurn(Kind.Sticky), "How the time bomb is turned on the crafting mat, as 'x, y, z' angles in degrees. Default: as in the backpack (applies on next game start).");
-            GoldDamageScale = Config.Bind("Gold", "DamageScale", (float)1, "Share of a 3D printed arrow's damage dealt by a gold pebble. Default 1: the arrow's own, never more (applies on next game start). Advised: 0.1 to 1.");
+            GoldDamageScale = Config.Bind("Gold", "DamageScale", 1f, "Share of a 3D printed arrow's damage dealt by a gold pebble. Default 1: the arrow's own, never more (applies on next game start). Advised: 0.1 to 1.");
             // Same kinds, same order. Kinds[kind] throws if the first loop did not add an entry
             // for this kind.
             foreach (var kind in Logic.Kinds.All)
@@ -134,9 +134,9 @@ namespace SlingshotSpecialAmmo
                 k.Description = Config.Bind("Texts", section + "Description", "", "Description of the " + section + " pebble. Empty = automatic, in the game's language.");
             }
             BackpackTitle = Config.Bind("Texts", "BackpackTitle", "", "Title shown when you hover the special pebble in the backpack. Empty = automatic, in the game's language.");
-            MessageSeconds = Config.Bind("Texts", "MessageSeconds", (float)3, "How long the game's message shows which special pebbles are loaded, in seconds, when you switch ammo on the slingshot. 0 = no message. Advised: 0 to 15.");
-            LookupSeconds = Config.Bind("Performance", "LookupSeconds", (float)0.5, "While the slingshot in your hand is not ready yet, seconds between two new looks. Advised: 0.1 to 5.");
-            TintSeconds = Config.Bind("Performance", "TintSeconds", (float)0.5, "Seconds between two checks that newly shown special pebbles (backpack, hand, slingshot, flight) get their colour. Advised: 0.1 to 5.");
+            MessageSeconds = Config.Bind("Texts", "MessageSeconds", 3f, "How long the game's message shows which special pebbles are loaded, in seconds, when you switch ammo on the slingshot. 0 = no message. Advised: 0 to 15.");
+            LookupSeconds = Config.Bind("Performance", "LookupSeconds", 0.5f, "While the slingshot in your hand is not ready yet, seconds between two new looks. Advised: 0.1 to 5.");
+            TintSeconds = Config.Bind("Performance", "TintSeconds", 0.5f, "Seconds between two checks that newly shown special pebbles (backpack, hand, slingshot, flight) get their colour. Advised: 0.1 to 5.");
             FullLogging = Config.Bind("Debug", "FullLogging", false, "True = the BepInEx log gets every step useful to diagnose a problem (decisions, values read, every projectile impact, failures with their cause). False = only loading, version and errors.");
             // Must come after FullLogging is bound, because ModLog is given that entry itself.
             ModLog.Init(Logger, FullLogging); // the setting now tells it what to write

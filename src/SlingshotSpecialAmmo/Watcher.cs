@@ -134,7 +134,7 @@ namespace SlingshotSpecialAmmo
                     ModLog.Trace($"{_handKind} pebble in hand: {tinted} renderer(s) tinted; {Looks.Describe(held)}");
                 }
             }
-            else if (item._itemID == 459) // the slingshot
+            else if (item._itemID == Items.Slingshot)
             {
                 // Inactive parts are included, so holders that are hidden right now are also found
                 // and tinted later.
