@@ -17,8 +17,7 @@ internal static class BombHook
     {
         // Remove makes each bomb count once; a bomb not in OurBombs gives null, leaving its blast
         // untouched.
-        Kind? kind = Effects.OurBombs.Remove(__instance.Pointer, out Kind k) ? k : null;
-        Effects.InOurBomb = kind;
+        Effects.InOurBomb = Effects.OurBombs.Remove(__instance.Pointer, out Kind k) ? k : null;
     }
 
     /// <summary>

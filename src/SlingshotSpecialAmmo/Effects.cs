@@ -16,7 +16,7 @@ namespace SlingshotSpecialAmmo;
 /// loads.
 /// </summary>
 internal static class Effects {
-	// A special pebble's effect where it lands: with FullLog one trace line for every impact (name, effects list, ours or not,
+	// A special pebble's effect where it lands: with FullLogging one trace line for every impact (name, effects list, ours or not,
 	// weapon, where it lands, on what).
 	internal static void OnImpact(ProjectileImpactObject impact, SurfaceImpactInfo info) {
 		var effects = info.bulletInfo?.TryCast<ProjectileInfo>()?._statusEffects;
@@ -204,7 +204,7 @@ internal static class Effects {
 		// One listener per loader. The listener captures this impact's root.
 		if (Listening.Add(loader.GetInstanceID())) {
 			var root = impact.gameObject;
-			loader.AddOnRenderableLoadedListener((UnityEngine.Events.UnityAction<Transform>)new System.Action<Transform>(_ => StripFlare(root)), false);
+			loader.AddOnRenderableLoadedListener(new System.Action<Transform>(_ => StripFlare(root)), false);
 		}
 	}
 

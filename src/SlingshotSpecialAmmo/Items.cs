@@ -19,7 +19,7 @@ using TheForest.Utils;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
-using Il2CppArray = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Sons.Inventory.IngredientLayoutItemGroup>;
+using IngredientGroups = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppArrayBase<Sons.Inventory.IngredientLayoutItemGroup>;
 using GameObject = UnityEngine.GameObject;
 using Object = UnityEngine.Object;
 
@@ -106,7 +106,7 @@ internal static class Items
             // The ammo asset is copied so the pebble's changes never reach the small rock.
             // DontUnloadUnusedAsset keeps Unity from unloading the copy, since no scene object
             // references it.
-            var ammo = UnityEngine.Object.Instantiate(rock.Ammo);
+            var ammo = Object.Instantiate(rock.Ammo);
             ammo.hideFlags = HideFlags.DontUnloadUnusedAsset;
             ammo.ProjectileInfo = CopyOf(rock.Ammo.ProjectileInfo);
 
@@ -455,7 +455,7 @@ internal static class Items
         // One slot, a count of 3 and spacing (0.1, 0, 0) add slots at +0.1 and +0.2.
         for (int i = r._layoutItems.Count; i < count; i++)
         {
-            var go = UnityEngine.Object.Instantiate(template.gameObject, template.transform.parent);
+            var go = Object.Instantiate(template.gameObject, template.transform.parent);
             go.transform.localPosition = template.transform.localPosition + offset * i;
             r._layoutItems.Add(go.GetComponent<CraftingResultLayoutItem>());
         }
@@ -465,7 +465,7 @@ internal static class Items
     /// Makes sure an ingredient has a spot on the crafting mat: nothing to do when the mat or an earlier
     /// copy already has one, otherwise a copy of the game's unused place for it.
     /// </summary>
-    static void EnsureIngredientPlace(Kind kind, int ingId, Il2CppArray? active, Il2CppArray? unused, Transform ingRoot, GameObject holder, CraftingSystem crafting)
+    static void EnsureIngredientPlace(Kind kind, int ingId, IngredientGroups? active, IngredientGroups? unused, Transform ingRoot, GameObject holder, CraftingSystem crafting)
     {
         foreach (var g in active)
             if (g != null && g._itemId == ingId) return;  // already on the mat
@@ -489,7 +489,7 @@ internal static class Items
         var (spot, turn) = kind switch {
             Kind.Light => (Plugin.LightMatSpot, Plugin.LightMatTurn),
             Kind.Sticky => (Plugin.StickyMatSpot, Plugin.StickyMatTurn),
-            _ => ((BepInEx.Configuration.ConfigEntry<string>?)null, (BepInEx.Configuration.ConfigEntry<string>?)null) };
+            _ => (null, null) };
         var items = go.GetComponent<IngredientLayoutItemGroup>()._layoutItems;
         if (spot != null && items is not null)
             foreach (var item in items)
@@ -533,7 +533,7 @@ internal static class Items
     /// <summary>The path from the scene's root to this object, for the log.</summary>
     static string PathOf(Transform t) => t.parent == null ? t.name : $"{PathOf(t.parent)}/{t.name}";
 
-    static Vector3 Offset(BepInEx.Configuration.ConfigEntry<string> entry)
+    static Vector3 Offset(ConfigEntry<string> entry)
     {
         string value = entry.Value;
         if (Parse.TryVector(value, out float x, out float y, out float z)) return new Vector3(x, y, z);
@@ -546,7 +546,7 @@ internal static class Items
     /// <summary>A copy of a game group's place under the holder, given the pebble's (or ingredient's) id and name.</summary>
     static GameObject Copy(GameObject template, GameObject holder, int id, string itemName, Vector3 offset, Kind? kind)
     {
-        var go = UnityEngine.Object.Instantiate(template, holder.transform);
+        var go = Object.Instantiate(template, holder.transform);
         // The prefix is what later builds and LiveRockPile use to tell these copies from the
         // game's objects.
         go.name = CopyPrefix + itemName;
@@ -693,9 +693,9 @@ internal static class Items
     /// <summary>Joins the pebble piles to the backpack's lists beside the small rock's place.</summary>
     static void JoinBackpackLists(PlayerInventory inventory, InventoryLayoutItemGroup rockPlace)
     {
-        var list = new System.Collections.Generic.List<InventoryLayoutItemGroup>();
+        var list = new List<InventoryLayoutItemGroup>();
         foreach (var (group, _) in Piles) list.Add(group);
-        BelneTroLib.Backpack.JoinLists(Owner, inventory, rockPlace, list, CopyPrefix);
+        Backpack.JoinLists(Owner, inventory, rockPlace, list, CopyPrefix);
     }
 
     /// <summary>A pile's state, for the log.</summary>

@@ -70,13 +70,12 @@ internal static class Looks
         // The old texture is destroyed explicitly because DontUnloadUnusedAsset keeps it from
         // being unloaded as an unused asset.
         if (_bands != null) Object.Destroy(_bands);
-        Texture2D built = new(slots.Count, 1, TextureFormat.RGBA32, false);
+        _bands = new(slots.Count, 1, TextureFormat.RGBA32, false);
         // Point filtering keeps neighbouring kinds from blending. With 3 kinds each band takes a
         // third of the texture's width.
-        built.filterMode = FilterMode.Point;
-        built.wrapMode = TextureWrapMode.Repeat;
-        built.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        _bands = built;
+        _bands.filterMode = FilterMode.Point;
+        _bands.wrapMode = TextureWrapMode.Repeat;
+        _bands.hideFlags = HideFlags.DontUnloadUnusedAsset;
         for (int i = 0; i < slots.Count; i++) _bands.SetPixel(i, 0, slots[i]);
         _bands.Apply();
         _bandsVersion = Plugin.SettingsVersion;
