@@ -116,7 +116,7 @@ internal static class Effects {
 	private static readonly HashSet<int> Listening = new();
 
 	// Fuses under way: the sticky pebble, the place it landed, the moment in Time.time it goes off.
-	private static readonly List<(GameObject Bomb, Vector3 Position, float At)> Fuses = new();
+	private static readonly List<(GameObject Pebble, Vector3 Position, float At)> Fuses = new();
 
 	// Sets off each sticky pebble whose fuse ran out, where the pebble sits now (or where it landed, when it is gone).
 	internal static void Tick() {
@@ -377,7 +377,7 @@ internal static class Effects {
 	private static readonly Dictionary<Logic.Kind, float> GameRadius = new();
 
 	// Each kind's copy of the explosion's ammo with its own damage, and the settings version it was made for.
-	private static readonly Dictionary<Logic.Kind, (AmmoProperties Ammo, int Saved)> Tuned = new();
+	private static readonly Dictionary<Logic.Kind, (AmmoProperties Ammo, int Version)> Tuned = new();
 
 	// Set one of our explosions' radius and damage, both capped at the game's, and soften the explosive pebble's feedback.
 	internal static void Tune(Explode explode, Logic.Kind kind) {
@@ -399,7 +399,7 @@ internal static class Effects {
 		// The game's ammo stays in use when no change is needed.
 		if (ammo != null && tuned != gameDamage) {
 			// Made again only after the settings version changes.
-			if (!Tuned.TryGetValue(kind, out var copy) || copy.Saved != Plugin.SettingsVersion) {
+			if (!Tuned.TryGetValue(kind, out var copy) || copy.Version != Plugin.SettingsVersion) {
 				var own = Object.Instantiate(ammo);
 				// Unloading unused assets skips this copy.
 				own.hideFlags = HideFlags.DontUnloadUnusedAsset;
